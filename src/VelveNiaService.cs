@@ -1,0 +1,9 @@
+using AutomaticUpdater;
+
+namespace VelveNia
+{
+    /// <summary>
+    /// Callback shape for passing a reply string back to a listener.
+    /// </summary>
+    public delegate void DelegateMessage(string reply);
+}
