@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using System.Timers;
 using Exceptionless;
-using Exceptionless.Dependency;
 using Exceptionless.Models;
 using VelveNia;
 using wyDay.Controls;

@@ -1,4 +1,3 @@
-using AutomaticUpdater;
 
 namespace VelveNia
 {
