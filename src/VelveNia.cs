@@ -55,7 +55,7 @@ namespace VelveNia
                 case "Check": //Check for update
                     // A check is forced only when the updater is idle and initialization has
                     // finished.
-                    if (_updater.UpdateStepOn == UpdateStepOn.Nothing && _isInitialized)
+                    if (_isInitialized && _updater.UpdateStepOn == UpdateStepOn.Nothing)
                     {
                         _updater.ForceCheckForUpdate();
                     }
@@ -107,9 +107,10 @@ namespace VelveNia
 
         private void CheckForUpdate()
         {
-            // The timer, the network and power events all come here. A check, download or install
-            // that is already running is left alone.
-            if (_updater.UpdateStepOn != UpdateStepOn.Nothing)
+            // The timer, the network and power events all come here. Nothing is done before the
+            // updater is initialized, and a check, download or install that is already running is
+            // left alone.
+            if (!_isInitialized || _updater.UpdateStepOn != UpdateStepOn.Nothing)
             {
                 return;
             }
@@ -287,15 +288,15 @@ namespace VelveNia
 
         public new void Dispose()
         {
-            // These are static events, so the handlers stay attached until removed here.
-            NetworkChange.NetworkAvailabilityChanged -= NetworkAvailabilityChanged;
-            Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerChange;
-
             base.Dispose();
         }
 
         protected override void Dispose(bool disposing)
         {
+            // These are static events, so the handlers stay attached until removed here.
+            NetworkChange.NetworkAvailabilityChanged -= NetworkAvailabilityChanged;
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerChange;
+
             if (disposing && components != null)
             {
                 components.Dispose();
