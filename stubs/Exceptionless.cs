@@ -15,19 +15,16 @@ namespace Exceptionless
 
         public static ExceptionlessClient Default { get; } = new ExceptionlessClient();
 
-        public string ApiKey { get; private set; }
-
         /// <summary>
         /// Raised before an event is written; a handler that sets Cancel keeps it out of the log.
         /// </summary>
         public event EventHandler<EventSubmittingEventArgs> SubmittingEvent;
 
         /// <summary>
-        /// Keeps the key and reports the AppDomain's unhandled exceptions.
+        /// Reports the AppDomain's unhandled exceptions; the key is only for a server, which this has none of.
         /// </summary>
         public void Startup(string apiKey)
         {
-            ApiKey = apiKey;
             AppDomain.CurrentDomain.UnhandledException += (sender, e) => (e.ExceptionObject as Exception)?.ToExceptionless().Submit();
         }
 
