@@ -6,7 +6,6 @@ using System.ServiceProcess;
 using System.Timers;
 using Exceptionless;
 using Exceptionless.Models;
-using VelveNia;
 using wyDay.Controls;
 
 namespace VelveNia
@@ -33,7 +32,7 @@ namespace VelveNia
             ExceptionlessClient.Default.SubmittingEvent += OnUnhandledExceptionReporting;
 
             _pipeServer = new PipeServer();
-            _pipeServer.PipeMessage += _pipeServer_PipeMessage; ;
+            _pipeServer.PipeMessage += _pipeServer_PipeMessage;
             _pipeServer.Listen("VelveNia");
 
             NetworkChange.NetworkAvailabilityChanged += NetworkAvailabilityChanged;
